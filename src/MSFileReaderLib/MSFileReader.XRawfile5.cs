@@ -11,7 +11,6 @@ namespace MSFileReaderLib
     /// to be cast by the caller.
     /// </summary>
     [ComImport()]
-    [TypeIdentifier()]
     [Guid("06F53853-E43C-4F30-9E5F-D1B3668F0C3C")]
     public interface IXRawfile5 : IXRawfile4
     {

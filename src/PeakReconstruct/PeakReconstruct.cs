@@ -3,8 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using MathNet;
-using MathNet.Numerics.Interpolation;
-using MathNet.Numerics.Interpolation.Algorithms;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics;
 using MSFileReaderLib;
