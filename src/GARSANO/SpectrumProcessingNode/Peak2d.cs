@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Thermo.Magellan.MassSpec;
+using PeakReconstruct;
 using System.Linq;
 
 
