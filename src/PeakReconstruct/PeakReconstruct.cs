@@ -1239,6 +1239,12 @@ namespace PeakReconstruct {
             inputMS2Scans = _inputMS2Scans;
         }
 
+        //sets use3dPeaks-flag
+        public static void setUse3dPeaks(bool _use3dPeaks)
+        {
+            use3dPeaks = _use3dPeaks;
+        }
+
         #region "methods for facilitating the java interface"
 
         //sets DEBUG-flag and peak-detection flag

@@ -215,25 +215,83 @@ namespace PeakReconstruct.Tests
             Assert.Equal(9000, merged.Intensity);
         }
 
+        /// <summary>
+        /// The precursor m/z that the node recalculates for the MS2 scan after MS1 scan ms1Scan,
+        /// on a raw file of alternating MS1 and MS2 scans (MS1 scans 1, 3, 5, ...).
+        /// </summary>
+        private static double Recalculated(RawFile raw, int cycles, int ms1Scan, double precursorMz, params string[] settings)
+        {
+            List<MassSpectrum> spectra = new List<MassSpectrum>();
+            for (int k = 0; k < cycles; k++)
+            {
+                spectra.Add(Spectrum(2 * k + 1, MSOrderType.Ms));
+                spectra.Add(Ms2(2 * k + 2, 2 * k + 1, 400.2, 1000));
+                spectra.Last().Precursor.MonoisotopicPeakCentroids[0].Position = precursorMz;
+            }
+            string messages;
+            IList<MassSpectrum> forwarded = Run(Node(settings.Append("Recalculate Precursor mass from MS1=true").ToArray()), raw.Save(), out messages, spectra.ToArray());
+            Assert.Equal(cycles, forwarded.Count);
+            MassSpectrum spectrum = forwarded.Single(s => s.Header.SpectrumID == ms1Scan + 1);
+            Assert.Equal(spectrum.Precursor.MonoisotopicPeakCentroids[0].Position * 2 - 1.007276, spectrum.Precursor.SinglyChargedMass.MassInU, 9);
+            return spectrum.Precursor.MonoisotopicPeakCentroids[0].Position;
+        }
+
+        /// <summary>
+        /// MS1 scans in which a charge 2 precursor elutes (apex in cycle 4), each followed by an
+        /// MS2 scan; centre gives the monoisotopic centre per cycle.
+        /// </summary>
+        private static RawFile Elution(Func<int, double> centre)
+        {
+            RawFile raw = new RawFile();
+            for (int k = 0; k < 9; k++)
+            {
+                raw.Ms1(20 + 0.05 * k).Cluster(centre(k), 1e6 * Math.Exp(-(k - 4) * (k - 4) / 8.0), 2, 0.596, 0.174, 0.0332);
+                raw.Scan(2, 20.02 + 0.05 * k);
+            }
+            return raw;
+        }
+
         [Fact]
         public void N8_PrecursorMzIsRecalculatedFromMs1()
         {
+            Assert.Equal(600.3015, Recalculated(Elution(k => 600.3015), 9, 9, 600.3), 4);
+        }
+
+        [Fact]
+        public void Use3dPeaksOffTakesTheOriginScansPeakAlone()
+        {
+            RawFile raw = Elution(k => k == 4 ? 600.3018 : 600.3015);
+            Assert.InRange(Recalculated(raw, 9, 9, 600.3), 600.3015, 600.3017);
+            Assert.Equal(600.3018, Recalculated(raw, 9, 9, 600.3, "Use 3d Peaks=false"), 6);
+        }
+
+        [Fact]
+        public void Detect3dSplitPeakOffKeepsScansThatTheChecksReject()
+        {
+            // After the apex each later scan lies 3 ppm higher; the checks end the peak at the
+            // third of them.
+            RawFile raw = Elution(k => k > 4 ? 600.3015 * (1 + 3e-6 * (k - 4)) : 600.3015);
+            double checkedMz = Recalculated(raw, 9, 9, 600.3);
+            double uncheckedMz = Recalculated(raw, 9, 9, 600.3, "Detect 3d split-peak=false");
+            Assert.True(uncheckedMz > checkedMz + 0.0002);
+        }
+
+        [Fact]
+        public void IsotopeDistanceToleranceIsInMmu()
+        {
+            // The first isotope's nearest positive point lies 5.5 mDa beyond its place: outside
+            // 5 mmu, inside 5 ppm of m/z 1201.
+            double mono = 1200.6015, step = RawFile.Neutron / 2;
             RawFile raw = new RawFile();
-            List<MassSpectrum> spectra = new List<MassSpectrum>();
             for (int k = 0; k < 9; k++)
             {
-                raw.Ms1(20 + 0.05 * k).Cluster(600.3015, 1e6 * Math.Exp(-(k - 4) * (k - 4) / 8.0), 2, 0.596, 0.174, 0.0332);
+                double height = 1e6 * Math.Exp(-(k - 4) * (k - 4) / 8.0);
+                raw.Ms1(20 + 0.05 * k).Profile(mono, height).Profile(mono + step + 0.0122, height * 0.8, leadingZeros: false)
+                   .Profile(mono + 2 * step, height * 0.35).Profile(mono + 3 * step, height * 0.1);
                 raw.Scan(2, 20.02 + 0.05 * k);
-                spectra.Add(Spectrum(2 * k + 1, MSOrderType.Ms));
-                spectra.Add(Ms2(2 * k + 2, 2 * k + 1, 400.2, 1000));
             }
-            string messages;
-            IList<MassSpectrum> forwarded = Run(Node("Recalculate Precursor mass from MS1=true"), raw.Save(), out messages, spectra.ToArray());
-
-            Assert.Equal(9, forwarded.Count);
-            PrecursorInfo precursor = forwarded[4].Precursor;
-            Assert.Equal(600.3015, precursor.MonoisotopicPeakCentroids[0].Position, 4);
-            Assert.Equal(600.3015 * 2 - 1.007276, precursor.SinglyChargedMass.MassInU, 3);
+            Assert.Equal(mono, Recalculated(raw, 9, 9, 1200.6, "Use Averagine Modeling=false"), 5);
+            Assert.True(Recalculated(raw, 9, 9, 1200.6, "Use Averagine Modeling=false", "Isotope Distance Tolerance=6 mmu") > mono + 0.001);
         }
     }
 }

@@ -21,6 +21,7 @@ namespace PeakReconstruct.Tests
             PR.deActivateIsotopeDetection();
             PR.setDEBUG(false, true);
             PR.setInputMS2Scans(false);
+            PR.setUse3dPeaks(true);
         }
 
         private static double Height(int k)

@@ -31,10 +31,10 @@ namespace PeakReconstruct.Tests
             return this;
         }
 
-        public RawFile Profile(double centre, double height, double sigma = 0.0025)
+        public RawFile Profile(double centre, double height, double sigma = 0.0025, bool leadingZeros = true)
         {
             int reach = (int)Math.Ceiling(sigma * Math.Sqrt(2 * Math.Log(100)) / 0.001);
-            for (int i = -reach - 1; i <= reach; i++)
+            for (int i = leadingZeros ? -reach - 1 : 1 - reach; i <= reach; i++)
             {
                 double x = centre + (i + 0.3) * 0.001;
                 double y = height * Math.Exp(-(x - centre) * (x - centre) / (2 * sigma * sigma));

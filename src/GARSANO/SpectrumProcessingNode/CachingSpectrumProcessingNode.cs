@@ -194,10 +194,12 @@ namespace GARSANO.SpectrumProcessingNode
                                                                          1.5,
                                                                          NumberOfSkipScans.Value,
                                                                          false);
+                PeakReconstruct.PeakReconstruct.setDEBUG(false, Detect3dSplitPeak.Value);
+                PeakReconstruct.PeakReconstruct.setUse3dPeaks(Use3dPeaks.Value);
                 if (UseIsotopes.Value)
                 {
                     PeakReconstruct.PeakReconstruct.activateIsotopeDetection(
-                                                                             IsotopeDistanceTolerance.Value.Tolerance,
+                                                                             IsotopeDistanceTolerance.Value.Tolerance / 1000,
                                                                              UseAveragineModeling.Value,
                                                                              0.5);
                 }
