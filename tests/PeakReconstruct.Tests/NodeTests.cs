@@ -245,7 +245,7 @@ namespace PeakReconstruct.Tests
             RawFile raw = new RawFile();
             for (int k = 0; k < 9; k++)
             {
-                raw.Ms1(20 + 0.05 * k).Cluster(centre(k), 1e6 * Math.Exp(-(k - 4) * (k - 4) / 8.0), 2, 0.596, 0.174, 0.0332);
+                raw.Ms1(20 + 0.05 * k).Cluster(centre(k), 1e6 * Math.Exp(-(k - 4) * (k - 4) / 8.0), 2, 0, 0.596, 0.174, 0.0332);
                 raw.Scan(2, 20.02 + 0.05 * k);
             }
             return raw;

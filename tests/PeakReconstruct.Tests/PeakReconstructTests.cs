@@ -40,12 +40,7 @@ namespace PeakReconstruct.Tests
             {
                 raw.Ms1(20 + 0.05 * k);
                 if (height(k) > 0)
-                {
-                    raw.Profile(centre(k), height(k));
-                    double[] r = ratios ?? AveragineRatios;
-                    for (int n = 0; n < r.Length; n++)
-                        raw.Profile(centre(k) + (n + 1) * RawFile.Neutron / 2 + isotopeOffset, height(k) * r[n]);
-                }
+                    raw.Cluster(centre(k), height(k), 2, isotopeOffset, ratios ?? AveragineRatios);
                 raw.Scan(2, 20.02 + 0.05 * k).Line("Charge State: 2").Line("Monoisotopic M/Z: 600.3");
             }
             return raw.Save();

@@ -44,13 +44,14 @@ namespace PeakReconstruct.Tests
         }
 
         /// <summary>
-        /// A monoisotopic peak and its isotopes at the given charge, with heights relative to it.
+        /// A monoisotopic peak and its isotopes at the given charge, with heights relative to it;
+        /// each isotope lies isotopeOffset beyond its expected place.
         /// </summary>
-        public RawFile Cluster(double mono, double height, int charge, params double[] isotopeRatios)
+        public RawFile Cluster(double mono, double height, int charge, double isotopeOffset, params double[] isotopeRatios)
         {
             Profile(mono, height);
             for (int n = 0; n < isotopeRatios.Length; n++)
-                Profile(mono + (n + 1) * Neutron / charge, height * isotopeRatios[n]);
+                Profile(mono + (n + 1) * Neutron / charge + isotopeOffset, height * isotopeRatios[n]);
             return this;
         }
 
