@@ -85,7 +85,7 @@ namespace MSFileReaderLib
 
         public void GetFirstSpectrumNumber(ref int pnFirstSpectrum)
         {
-            pnFirstSpectrum = scans.Count == 0 ? 0 : scans.Keys.First();
+            pnFirstSpectrum = scans.Count == 0 ? 1 : scans.Keys.First();
         }
 
         public void GetLastSpectrumNumber(ref int pnLastSpectrum)
