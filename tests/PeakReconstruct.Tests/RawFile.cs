@@ -25,7 +25,7 @@ namespace PeakReconstruct.Tests
 
         public RawFile Ms1(double rt, params double[] mzHeightPairs)
         {
-            text.AppendLine("SCAN " + (++scan) + " 1 " + F(rt));
+            Scan(1, rt);
             for (int p = 0; p < mzHeightPairs.Length; p += 2)
                 Profile(mzHeightPairs[p], mzHeightPairs[p + 1]);
             return this;
