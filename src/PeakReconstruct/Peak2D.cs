@@ -131,6 +131,10 @@ namespace PeakReconstruct
             double m2 = profilePoints[maxScanPiont].Position;
             double m3 = profilePoints[profilePoints.Count - 1].Position;
 
+            // A zero end has no logarithm, so the three points' weighted mean is taken instead.
+            if (profilePoints[0].Intensity <= 0 || profilePoints[profilePoints.Count - 1].Intensity <= 0)
+                return calculateCentroid_Average(new List<SpectrumPoint> { profilePoints[0], profilePoints[maxScanPiont], profilePoints[profilePoints.Count - 1] });
+
             double i1 = Math.Log(profilePoints[0].Intensity);
             double i2 = Math.Log(profilePoints[maxScanPiont].Intensity);
             double i3 = Math.Log(profilePoints[profilePoints.Count - 1].Intensity);
@@ -160,6 +164,9 @@ namespace PeakReconstruct
             if (maxScanPiont == 0 || maxScanPiont == profilePoints.Count-1)
                 return profilePoints[maxScanPiont].Position;
 
+            // A zero neighbour has no logarithm, so the three points' weighted mean is taken instead.
+            if (profilePoints[maxScanPiont - 1].Intensity <= 0 || profilePoints[maxScanPiont + 1].Intensity <= 0)
+                return calculateCentroid_Average(profilePoints.GetRange(maxScanPiont - 1, 3));
 
             double m1 = profilePoints[maxScanPiont - 1].Position;
             double m2 = profilePoints[maxScanPiont].Position;
@@ -204,9 +211,10 @@ namespace PeakReconstruct
                 variance += Math.Pow(this.SpectrumPoints[x].Position - sum, 2) * this.SpectrumPoints[x].Intensity;
 
             variance /= this.TotalIntensity;
-            // The n/(n−1) factor corrects the weighted variance for sample size; with a single
-            // point it divides by zero and FWHM and Area become NaN.
-            variance *= ((double)this.SpectrumPoints.Count) / ((double)this.SpectrumPoints.Count - 1);
+            // The n/(n−1) factor corrects the weighted variance for sample size; a single point
+            // keeps its variance of 0, so FWHM and Area are 0.
+            if (this.SpectrumPoints.Count > 1)
+                variance *= ((double)this.SpectrumPoints.Count) / ((double)this.SpectrumPoints.Count - 1);
             double std = Math.Sqrt(variance);
 
             // 2.3548 is 2·√(2·ln 2), the FWHM of a Gaussian in units of its standard deviation.

@@ -89,11 +89,11 @@ namespace PeakReconstruct
 
             peakList.Add(indexOfApex);
 
-            // Collects scans at or above half the apex height outward from the apex; the walk ends
-            // when either side hits the list end.
-            while (i1 >= 0 && i2 < this.Peaks2d.Count)
+            // Collects scans at or above half the apex height outward from the apex; a side that
+            // hits the list end is done, and the other side goes on.
+            while (i1 >= 0 || i2 < this.Peaks2d.Count)
             {
-                if (!halfDone1 && this.Peaks2d[i1].ApexIntensity >= this.ApexIntensity * 0.5)
+                if (!halfDone1 && i1 >= 0 && this.Peaks2d[i1].ApexIntensity >= this.ApexIntensity * 0.5)
                 {
                     peakList.Add(i1);
                     i1--;
@@ -103,7 +103,7 @@ namespace PeakReconstruct
                     halfDone1 = true;
                 }
 
-                if (!halfDone2 && this.Peaks2d[i2].ApexIntensity >= this.ApexIntensity * 0.5)
+                if (!halfDone2 && i2 < this.Peaks2d.Count && this.Peaks2d[i2].ApexIntensity >= this.ApexIntensity * 0.5)
                 {
                     peakList.Add(i2);
                     i2++;
@@ -117,10 +117,10 @@ namespace PeakReconstruct
             }
 
             // Adds the next point beyond each side's walk, usually the first one below half
-            // height, so the fit sees the flanks.
-            if (i1 >= 0)
+            // height, so the fit sees the flanks; a zero point has no logarithm and is left out.
+            if (i1 >= 0 && this.Peaks2d[i1].ApexIntensity > 0)
                 peakList.Add(i1);
-            if (i2 <= this.Peaks2d.Count - 1)
+            if (i2 <= this.Peaks2d.Count - 1 && this.Peaks2d[i2].ApexIntensity > 0)
                 peakList.Add(i2);
 
             double x1FirstPoint = -1;

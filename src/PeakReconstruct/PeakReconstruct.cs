@@ -523,9 +523,12 @@ namespace PeakReconstruct {
                                         // shifts were stored, each from an accepted peak, so the
                                         // origin peak is never removed.
                                         if (!noMassShift) {
-                                            //clean up the last 4 peaks from the 3d peak
+                                            //clean up the last 4 peaks from the 3d peak, with their mass shifts and ppm errors
                                             for(int k =0; k < pointsForMassShiftDetection-1; ++k) {
                                                 result.RemoveAt(result.Count - 1);
+                                                currentPeakMassShifts.RemoveAt(currentPeakMassShifts.Count - 1);
+                                                if (adaptivePPMTolerance)
+                                                    currentPPMErrors.RemoveAt(currentPPMErrors.Count - 1);
                                             }
                                         }
                                         resultIndex = originScanNumberIndex;
@@ -612,7 +615,7 @@ namespace PeakReconstruct {
                 double avgCurrentPPMError = 0;
                 //we do not take the relative error since an average is already soft enough
                 for (int i = 0; i < currentPPMErrors.Count; i++) {
-                    avgCurrentPPMError = currentPPMErrors[i];
+                    avgCurrentPPMError += currentPPMErrors[i];
                 }
                 avgCurrentPPMError = avgCurrentPPMError / currentPPMErrors.Count;
 
@@ -638,6 +641,10 @@ namespace PeakReconstruct {
             //mass shift check
             //calc current mass shift
             double currentMassDetection = getDifferenceInPPM(peak3d[peak3d.Count - 1].Position, peak2dToAdd.Position);
+            // Each shift is taken from the earlier scan to the later one, so that the shifts of
+            // both walk directions keep one sign for the same drift.
+            if (peak2dToAdd.RetentionTime < peak3d[peak3d.Count - 1].RetentionTime)
+                currentMassDetection = -currentMassDetection;
             // The average covers pointsForMassShiftDetection values: the last
             // pointsForMassShiftDetection-1 stored shifts plus the current one. With the defaults
             // of 5 and 1.5 ppm, four stored shifts and the candidate's shift are summed and
@@ -772,7 +779,7 @@ namespace PeakReconstruct {
                     double tempMass = 0;
                     double tempIntensity = 0;
                     double tempTime = 0;
-                    for (int k = i - 2; k < i + 2; ++k) {
+                    for (int k = i - 2; k < i + 3; ++k) {
                         weight = weight + collection[k].TotalIntensity;
                         tempMass = tempMass + (collection[k].Position * collection[k].TotalIntensity);
                         tempIntensity = tempIntensity + collection[k].TotalIntensity;
@@ -1117,9 +1124,9 @@ namespace PeakReconstruct {
         /// <param name="scanNumber"></param>
         /// <returns></returns>
         private static int getMS1Scan(int scanNumber) {
-            // Searches backward from scanNumber-1 and stops above first, so first itself is never
-            // returned. A result of -1 means no MS1 scan was found.
-            for (int i = scanNumber - 1; i > first; --i) {
+            // Searches backward from scanNumber-1 down to first. A result of -1 means no MS1 scan
+            // was found.
+            for (int i = scanNumber - 1; i >= first; --i) {
                 int msOrder = -1;
                 int scanType = -1;
 

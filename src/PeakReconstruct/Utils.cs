@@ -74,7 +74,7 @@ namespace PeakReconstruct
             object pvarLabels = null;
             object pvarFlags = null;
             List<PeakLabel> processingPeaks = new List<PeakLabel>();
-            int i = (last - first) / 2;
+            int i = first + (last - first) / 2;
             int ms_order = 0;
             int scanCount = 0;
 
@@ -99,7 +99,7 @@ namespace PeakReconstruct
                 scanCount++;
             }
 
-            i = (last - first) / 2;
+            i = first + (last - first) / 2;
 
             while (scanCount < 20 && i < last)
             {

@@ -96,6 +96,12 @@ namespace PeakReconstruct.Tests
 
             double sd = PR.calculate3dPeakStandardDeviation(peak, Mono);
             Assert.InRange(sd, 0.00009, 0.00011);
+
+            // A peak that rises straight from a scan of zero intensity (sigma 0.1 min, apex at 0.2).
+            Peak3d rising = new Peak3d(Enumerable.Range(0, 5)
+                .Select(i => new Peak2d(new List<SpectrumPoint> { new SpectrumPoint(Mono, i == 0 ? 0 : 1e6 * Math.Exp(-Math.Pow(0.1 * i - 0.2, 2) / 0.02)) }, 0.1 * i, false, true, false)).ToList(), true);
+            Assert.Equal(0.2, rising.RetentionTime, 6);
+            Assert.Equal(2.3548 * 0.1 * 60, rising.FWHM, 2);
         }
 
         [Fact]
@@ -133,8 +139,12 @@ namespace PeakReconstruct.Tests
             double fromMs1 = PR.compute3DPeakForPrecursor(600.3, 2, 15).Peaks2d.Last().Position;
             Assert.Null(PR.compute3DPeakForPrecursor(600.3, 2, 16));
 
+            double fromFirstMs1 = PR.compute3DPeakForPrecursor(600.3, 2, 1).Peaks2d.Last().Position;
+
             PR.setInputMS2Scans(true);
             Assert.Equal(fromMs1, PR.compute3DPeakForPrecursor(600.3, 2, 16).Peaks2d.Last().Position);
+            // The preceding MS1 scan may be the file's first one.
+            Assert.Equal(fromFirstMs1, PR.compute3DPeakForPrecursor(600.3, 2, 2).Peaks2d.Last().Position);
         }
 
         [Fact]
@@ -240,18 +250,28 @@ namespace PeakReconstruct.Tests
         public void L10_SquareRootRegressionFitsTheResolutionCurve()
         {
             double k = 8.5e-7;
-            RawFile raw = new RawFile();
-            for (int s = 0; s < 8; s++)
+            // MS1 scans 1, 3, .., 15, each followed by an MS2 scan; kOf gives each cycle's coefficient.
+            Func<Func<int, double>, string> labels = kOf =>
             {
-                raw.Ms1(s);
-                foreach (double mz in new double[] { 300, 550.5, 900 + s })
-                    raw.Line(FormattableString.Invariant($"LABEL {mz} 1000 {1 / (k * Math.Sqrt(mz))} 1 2 1"));
-                raw.Scan(2, s + 0.5).Line("LABEL 500 10 1 1 1 1");
-            }
+                RawFile raw = new RawFile();
+                for (int s = 0; s < 8; s++)
+                {
+                    raw.Ms1(s);
+                    foreach (double mz in new double[] { 300, 550.5, 900 + s })
+                        raw.Line(FormattableString.Invariant($"LABEL {mz} 1000 {1 / (kOf(s) * Math.Sqrt(mz))} 1 2 1"));
+                    raw.Scan(2, s + 0.5).Line("LABEL 500 10 1 1 1 1");
+                }
+                return raw.Save();
+            };
             MSFileReader_XRawfile reader = new MSFileReader_XRawfile();
-            reader.Open(raw.Save());
+            reader.Open(labels(s => k));
             double coefficient = 0;
             Utils.SquareRootRegression(reader, 1, 16, ref coefficient);
+            Assert.Equal(k, coefficient, 12);
+
+            // A range late in the run takes its own scans alone.
+            reader.Open(labels(s => s < 4 ? 2 * k : k));
+            Utils.SquareRootRegression(reader, 9, 16, ref coefficient);
             Assert.Equal(k, coefficient, 12);
         }
 
@@ -272,6 +292,11 @@ namespace PeakReconstruct.Tests
 
             Assert.Equal(centre, Peak2d.calculateCentroid_MaxQuantMaxMinima(points), 6);
             Assert.Equal(centre, Peak2d.calculateCentroid_Average(points), 4);
+
+            // A single point has no width.
+            Peak2d single = new Peak2d(new List<SpectrumPoint> { new SpectrumPoint(500, 10) }, 3.5, true, true, true);
+            Assert.Equal(0, single.FWHM);
+            Assert.Equal(0, single.Area);
         }
 
         [Fact]
@@ -280,6 +305,8 @@ namespace PeakReconstruct.Tests
             Assert.Equal(1.0, Peak2d.calculateCentroid_MaxQuantCentralThree(new List<SpectrumPoint> { new SpectrumPoint(1.0, 5) }));
             Assert.Equal(1.75, Peak2d.calculateCentroid_MaxQuantCentralThree(new List<SpectrumPoint> { new SpectrumPoint(1.0, 1), new SpectrumPoint(2.0, 3) }), 9);
             Assert.Equal(3.0, Peak2d.calculateCentroid_MaxQuantCentralThree(new List<SpectrumPoint> { new SpectrumPoint(1.0, 1), new SpectrumPoint(2.0, 2), new SpectrumPoint(3.0, 3) }));
+            // A zero beside the apex leaves no parabola: the three points' weighted mean.
+            Assert.Equal(35.0 / 15, Peak2d.calculateCentroid_MaxQuantCentralThree(new List<SpectrumPoint> { new SpectrumPoint(1.0, 0), new SpectrumPoint(2.0, 10), new SpectrumPoint(3.0, 5) }), 9);
         }
 
         [Fact]
