@@ -255,6 +255,8 @@ namespace PeakReconstruct.Tests
         public void N8_PrecursorMzIsRecalculatedFromMs1()
         {
             Assert.Equal(600.3015, Recalculated(Elution(k => 600.3015), 9, 9, 600.3), 4);
+            // A precursor scan that the raw file lacks keeps the precursor as it came.
+            Assert.Equal(600.3, Recalculated(Elution(k => 600.3015), 10, 19, 600.3));
         }
 
         [Fact]

@@ -1668,6 +1668,8 @@ namespace GARSANO.SpectrumProcessingNode
                     SendProcessingMessage(e.StackTrace);
                     SendProcessingMessage(e.TargetSite.Name);
                     SendProcessingMessage(e.HelpLink);
+                    // Nothing was recalculated, so the precursor stays as it came.
+                    return;
                 }
 
                 double onedotnull = 1.007276;

@@ -138,7 +138,8 @@ namespace GARSANO.SpectrumProcessingNode
 
         /// <summary>
         /// A parabola through the log intensities of the first, highest and last points, so the
-        /// apex is Gaussian over the whole profile. Every intensity used must be positive.
+        /// apex is Gaussian over the whole profile. A zero end has no logarithm, so the three
+        /// points' weighted mean is taken instead.
         /// </summary>
         public static double calculateCentroid_MaxQuantMaxMinima(List<SpectrumPoint> profilePoints)
         {
@@ -149,6 +150,9 @@ namespace GARSANO.SpectrumProcessingNode
             double x1 = profilePoints[0].Position;
             double x2 = profilePoints[maxIndex].Position;
             double x3 = profilePoints[profilePoints.Count - 1].Position;
+
+            if (profilePoints[0].Intensity <= 0 || profilePoints[profilePoints.Count - 1].Intensity <= 0)
+                return calculateCentroid_Average(new List<SpectrumPoint> { profilePoints[0], profilePoints[maxIndex], profilePoints[profilePoints.Count - 1] });
 
             double y1 = Math.Log(profilePoints[0].Intensity);
             double y2 = Math.Log(profilePoints[maxIndex].Intensity);
@@ -183,7 +187,10 @@ namespace GARSANO.SpectrumProcessingNode
             double x2 = profilePoints[maxIndex].Position;
             double x3 = profilePoints[maxIndex + 1].Position;
 
-            // A zero intensity makes the log infinite and the result NaN.
+            // A zero neighbour has no logarithm, so the three points' weighted mean is taken instead.
+            if (profilePoints[maxIndex - 1].Intensity <= 0 || profilePoints[maxIndex + 1].Intensity <= 0)
+                return calculateCentroid_Average(profilePoints.GetRange(maxIndex - 1, 3));
+
             double y1 = Math.Log(profilePoints[maxIndex - 1].Intensity);
             double y2 = Math.Log(profilePoints[maxIndex].Intensity);
             double y3 = Math.Log(profilePoints[maxIndex + 1].Intensity);

@@ -19,11 +19,12 @@ namespace GARSANO.SpectrumProcessingNode
 
         /// <summary>
         /// Sorts in place by Position. Quicksort is not stable, so equal positions may change
-        /// order.
+        /// order. An empty collection is left as it is.
         /// </summary>
         public static void sort(MassCentroidCollection centroids, bool asc)
         {
-            qs(centroids, 0, centroids.Count - 1, asc);
+            if (centroids.Count > 0)
+                qs(centroids, 0, centroids.Count - 1, asc);
         }
         public static void qs(MassCentroidCollection centroids, int left, int right, bool asc)
         {
