@@ -125,18 +125,18 @@ namespace PeakReconstruct
         {
             // Index of the first point with the highest intensity; ties keep the earliest, and the
             // nested search costs O(n²).
-            int maxScanPiont = profilePoints.FindIndex(p1 => !profilePoints.Exists(p2 => p2.Intensity > p1.Intensity));
+            int maxIndex = profilePoints.FindIndex(p1 => !profilePoints.Exists(p2 => p2.Intensity > p1.Intensity));
 
             double m1 = profilePoints[0].Position;
-            double m2 = profilePoints[maxScanPiont].Position;
+            double m2 = profilePoints[maxIndex].Position;
             double m3 = profilePoints[profilePoints.Count - 1].Position;
 
             // A zero end has no logarithm, so the three points' weighted mean is taken instead.
             if (profilePoints[0].Intensity <= 0 || profilePoints[profilePoints.Count - 1].Intensity <= 0)
-                return calculateCentroid_Average(new List<SpectrumPoint> { profilePoints[0], profilePoints[maxScanPiont], profilePoints[profilePoints.Count - 1] });
+                return calculateCentroid_Average(new List<SpectrumPoint> { profilePoints[0], profilePoints[maxIndex], profilePoints[profilePoints.Count - 1] });
 
             double i1 = Math.Log(profilePoints[0].Intensity);
-            double i2 = Math.Log(profilePoints[maxScanPiont].Intensity);
+            double i2 = Math.Log(profilePoints[maxIndex].Intensity);
             double i3 = Math.Log(profilePoints[profilePoints.Count - 1].Intensity);
 
             // Parabola through the log intensities of the first, highest and last points; its
@@ -150,7 +150,7 @@ namespace PeakReconstruct
         /// </summary>
         public static double calculateCentroid_MaxQuantCentralThree(List<SpectrumPoint> profilePoints)
         {
-            int maxScanPiont = profilePoints.FindIndex(p1 => !profilePoints.Exists(p2 => p2.Intensity > p1.Intensity));
+            int maxIndex = profilePoints.FindIndex(p1 => !profilePoints.Exists(p2 => p2.Intensity > p1.Intensity));
 
             if (profilePoints.Count == 1)
                 return profilePoints[0].Position;
@@ -161,20 +161,20 @@ namespace PeakReconstruct
                     / (profilePoints[0].Intensity + profilePoints[1].Intensity);
 
             // An apex at either end lacks a neighbour, so its own position is returned.
-            if (maxScanPiont == 0 || maxScanPiont == profilePoints.Count-1)
-                return profilePoints[maxScanPiont].Position;
+            if (maxIndex == 0 || maxIndex == profilePoints.Count-1)
+                return profilePoints[maxIndex].Position;
 
             // A zero neighbour has no logarithm, so the three points' weighted mean is taken instead.
-            if (profilePoints[maxScanPiont - 1].Intensity <= 0 || profilePoints[maxScanPiont + 1].Intensity <= 0)
-                return calculateCentroid_Average(profilePoints.GetRange(maxScanPiont - 1, 3));
+            if (profilePoints[maxIndex - 1].Intensity <= 0 || profilePoints[maxIndex + 1].Intensity <= 0)
+                return calculateCentroid_Average(profilePoints.GetRange(maxIndex - 1, 3));
 
-            double m1 = profilePoints[maxScanPiont - 1].Position;
-            double m2 = profilePoints[maxScanPiont].Position;
-            double m3 = profilePoints[maxScanPiont + 1].Position;
+            double m1 = profilePoints[maxIndex - 1].Position;
+            double m2 = profilePoints[maxIndex].Position;
+            double m3 = profilePoints[maxIndex + 1].Position;
 
-            double i1 = Math.Log(profilePoints[maxScanPiont - 1].Intensity);
-            double i2 = Math.Log(profilePoints[maxScanPiont].Intensity);
-            double i3 = Math.Log(profilePoints[maxScanPiont + 1].Intensity);
+            double i1 = Math.Log(profilePoints[maxIndex - 1].Intensity);
+            double i2 = Math.Log(profilePoints[maxIndex].Intensity);
+            double i3 = Math.Log(profilePoints[maxIndex + 1].Intensity);
 
             // Vertex of the parabola. Example: positions 1, 2, 3 with equal log intensity on both
             // sides give 0.5·(−8d)/(−2d) = 2, the middle point.

@@ -76,7 +76,7 @@ namespace PeakReconstruct
 
             //-------------------------
 
-            bool fitLogGauusParams = true;
+            bool fitLogGaussParams = true;
 
             //Do least squares fit (http://mathworld.wolfram.com/LeastSquaresFitting.html) + firs peak point with slope 2(P1-P2)            
 
@@ -163,10 +163,10 @@ namespace PeakReconstruct
                     singleLeftRightZero = true;
                 }
                 else
-                    fitLogGauusParams = false;
+                    fitLogGaussParams = false;
             }
 
-            if (fitLogGauusParams)
+            if (fitLogGaussParams)
             {
                 Vector x_data = new Vector(peakList.Count + ((singleLeftRightZero) ? 1 : 0));
                 Vector y_data = new Vector(peakList.Count + ((singleLeftRightZero) ? 1 : 0));
@@ -189,15 +189,15 @@ namespace PeakReconstruct
                 }
                 catch (Exception)
                 {
-                    fitLogGauusParams = false;
+                    fitLogGaussParams = false;
                 }
             }
 
-            if (fitLogGauusParams)
+            if (fitLogGaussParams)
             {
                 // Utils keeps the fit in static fields, so these coefficients are valid only until
                 // the next PolynomialRegression call from any thread.
-                double[] cfs = (double[])Utils.Coefficients;
+                double[] cfs = Utils.Coefficients;
 
                 // Vertex of ln(intensity) = c0 + c1·t + c2·t²; c2 must be negative for a maximum.
                 this.RetentionTime = (-cfs[1]) / (2 * cfs[2]);

@@ -29,7 +29,7 @@ namespace PeakReconstruct {
         //holds the amount of candidate 2d peaks
         public static int amountOf2DPeaks = 0;
         //using Thermo's MsFileReaderLib as interface to access the *.raw file directly
-        private static MSFileReaderLib.IXRawfile5 msFileReader = ((MSFileReaderLib.IXRawfile5)(new MSFileReaderLib.MSFileReader_XRawfile()));
+        private static MSFileReaderLib.IXRawfile5 msFileReader = new MSFileReaderLib.MSFileReader_XRawfile();
 
         //define the relation between m/z to Dalton
         private static readonly double neutron = 1.0033548;
@@ -279,8 +279,7 @@ namespace PeakReconstruct {
             else {
                 // Only a window around the centroid is read, extending 2 below and 5 above, so the
                 // isotope peaks above the precursor are included. For centroid 500.27 the range
-                // string is "500-505" after rounding, since Math.Round(498.27) is 498... more
-                // precisely "498-505".
+                // string is "498-505" after rounding.
                 string massRange = Math.Round(centroid - 2).ToString() + "-" + Math.Round(centroid + 5).ToString();
                 msFileReader.GetMassListRangeFromScanNum(ref scanNum, null, 0, 0, 0, 0, ref centroidPeakWidth, ref massList, ref peakFlags, massRange, ref arrayLength); 
             }
@@ -305,10 +304,8 @@ namespace PeakReconstruct {
         /// <returns></returns>
         public static List<SpectrumPoint> collectProfilePointsFromCentroid(List<SpectrumPoint> profilePoints, double centroidMZ) {
             List<SpectrumPoint> result = new List<SpectrumPoint>();
-            int innerIndex = -1;
-            
             //find spectrum index according to given m/z value (original centroid value)
-            innerIndex = findIndexByMZ(profilePoints, centroidMZ);
+            int innerIndex = findIndexByMZ(profilePoints, centroidMZ);
             //check if m/z is within the selected spectrum
             if (innerIndex == -1) {
                 return result;
@@ -694,7 +691,7 @@ namespace PeakReconstruct {
                     }
 
                     //detect trend and convert to boolean
-                    currentSlopeNegative = (slope < 0) ? true : false;
+                    currentSlopeNegative = slope < 0;
                     reversedPeaks = false;
                 }
 
@@ -731,11 +728,11 @@ namespace PeakReconstruct {
                         return false;
                     }
                     else {
-                        currentSlopeNegative = (slope < 0) ? true : false;
+                        currentSlopeNegative = slope < 0;
                     }
                 }
                 else {
-                    currentSlopeNegative = (slope < 0) ? true : false;
+                    currentSlopeNegative = slope < 0;
                 }
             }
             
@@ -1033,10 +1030,9 @@ namespace PeakReconstruct {
             //compute averagine model
 
             //compute average composition (CHNOS: 4.9384, 7.7583, 1.3577, 1.4773, 0.0417)
-            double currentMolecularMassMS1 = monoisotopeCentroid;
             // Converts m/z to neutral mass. For m/z 501.007276 at charge 2: 2*501.007276 -
             // 2*1.007276 = 1000.0.
-            currentMolecularMassMS1 = (currentMolecularMassMS1 * precursorCharge) - (proton * precursorCharge);
+            double currentMolecularMassMS1 = (monoisotopeCentroid * precursorCharge) - (proton * precursorCharge);
 
             // massFactor is generally fractional. For mass 1000.0 it is about 44.44, so part1 is
             // 44 and part2 is 45, with weights 0.56 and 0.44 in the terms below.
@@ -1048,17 +1044,17 @@ namespace PeakReconstruct {
             // part1 and n = part2. They are blended linearly by the fractional part of massFactor.
             // When massFactor is a whole number, part1 equals part2 and the blend collapses to one
             // term.
-            double M0 = ((1 - (massFactor - part1)) * (Utils.Binom(part1, 0) * Math.Pow(0.0111, 0) * Math.Pow(0.9889, part1)))
-                        + ((massFactor - part1) * (Utils.Binom(part2, 0) * Math.Pow(0.0111, 0) * Math.Pow(0.9889, part2)));
+            double M0 = ((1 - (massFactor - part1)) * (Utils.Binom(part1, 0) * Math.Pow(Averagine.c13ToC12, 0) * Math.Pow(0.9889, part1)))
+                        + ((massFactor - part1) * (Utils.Binom(part2, 0) * Math.Pow(Averagine.c13ToC12, 0) * Math.Pow(0.9889, part2)));
 
-            double M1 = ((1 - (massFactor - part1)) * (Utils.Binom(part1, 1) * Math.Pow(0.0111, 1) * Math.Pow(0.9889, part1 - 1)))
-                        + ((massFactor - part1) * (Utils.Binom(part2, 1) * Math.Pow(0.0111, 1) * Math.Pow(0.9889, part2 - 1)));
+            double M1 = ((1 - (massFactor - part1)) * (Utils.Binom(part1, 1) * Math.Pow(Averagine.c13ToC12, 1) * Math.Pow(0.9889, part1 - 1)))
+                        + ((massFactor - part1) * (Utils.Binom(part2, 1) * Math.Pow(Averagine.c13ToC12, 1) * Math.Pow(0.9889, part2 - 1)));
 
-            double M2 = ((1 - (massFactor - part1)) * (Utils.Binom(part1, 2) * Math.Pow(0.0111, 2) * Math.Pow(0.9889, part1 - 2)))
-                        + ((massFactor - part1) * (Utils.Binom(part2, 2) * Math.Pow(0.0111, 2) * Math.Pow(0.9889, part2 - 2)));
+            double M2 = ((1 - (massFactor - part1)) * (Utils.Binom(part1, 2) * Math.Pow(Averagine.c13ToC12, 2) * Math.Pow(0.9889, part1 - 2)))
+                        + ((massFactor - part1) * (Utils.Binom(part2, 2) * Math.Pow(Averagine.c13ToC12, 2) * Math.Pow(0.9889, part2 - 2)));
 
-            double M3 = ((1 - (massFactor - part1)) * (Utils.Binom(part1, 3) * Math.Pow(0.0111, 3) * Math.Pow(0.9889, part1 - 3)))
-                        + ((massFactor - part1) * (Utils.Binom(part2, 3) * Math.Pow(0.0111, 3) * Math.Pow(0.9889, part2 - 3)));
+            double M3 = ((1 - (massFactor - part1)) * (Utils.Binom(part1, 3) * Math.Pow(Averagine.c13ToC12, 3) * Math.Pow(0.9889, part1 - 3)))
+                        + ((massFactor - part1) * (Utils.Binom(part2, 3) * Math.Pow(Averagine.c13ToC12, 3) * Math.Pow(0.9889, part2 - 3)));
 
 
             // Each score is the observed intensity share divided by the modelled probability. A
