@@ -217,7 +217,6 @@ namespace GARSANO.SpectrumProcessingNode
                     inputFileIdToNameMap.Add(s.ID, s.FullPhysicalFileName);
                 }
                 // now remove ms1 spectra
-                m_spectrumDescriptors.FindAll(desc => desc.ScanEvent.MSOrder == MSOrderType.Ms);
                 // Removing survey scans here keeps them out of the tolerance sampling and the
                 // loop; without recalculation they stay in the list and are dropped by the MS2
                 // check.
@@ -237,7 +236,7 @@ namespace GARSANO.SpectrumProcessingNode
                 // 20 in total above it, so a short lower side is made up from the upper side. The
                 // spectrum at Count / 2 itself is not read. Example: with 100 descriptors, indices
                 // 49 down to 40 and 51 to 60 are used.
-                int idx = m_spectrumDescriptors.Count / 2; ;
+                int idx = m_spectrumDescriptors.Count / 2;
                 int i = 0;
                 while (i < 10 && idx > 0)
                 {
@@ -379,7 +378,7 @@ namespace GARSANO.SpectrumProcessingNode
             }
             // Used as the isotope spacing: neighbours of charge z are expected 1.0033548 / z
             // apart, for example 0.5016774 at z = 2.
-            double protonMass = 1.0033548;
+            double neutronMass = 1.0033548;
             double localTolerance = tolerance;
             for (int i = 0; i < centroids.Count; i++)
             {
@@ -399,7 +398,7 @@ namespace GARSANO.SpectrumProcessingNode
                         // centroids[j] must carry at least MinimalIsotopeRatio times its
                         // intensity: with 0.5, i at 1000 needs j at 500 or more. A ratio of 0
                         // makes the divisor infinite, so the intensity test always holds.
-                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (protonMass / z)) <= localTolerance) && (centroids[j].Intensity >= centroids[i].Intensity / (1 / MinimalIsotopeRatio.Value)) && (centroids[i].Position > reporterIonRangeBoundary))
+                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (neutronMass / z)) <= localTolerance) && (centroids[j].Intensity >= centroids[i].Intensity / (1 / MinimalIsotopeRatio.Value)) && (centroids[i].Position > reporterIonRangeBoundary))
                         {
                             // Once centroids[i] is zeroed the intensity test holds for every later
                             // j and z, so from then on only the spacing decides which charge is
@@ -440,7 +439,7 @@ namespace GARSANO.SpectrumProcessingNode
             {
                 reporterIonRangeBoundary = 132.0;
             }
-            double protonMass = 1.0033548;
+            double neutronMass = 1.0033548;
             double localTolerance = tolerance;
             for (int i = 0; i < centroids.Count; i++)
             {
@@ -456,7 +455,7 @@ namespace GARSANO.SpectrumProcessingNode
                 {
                     for (Int16 z = maxCharge; z > 0; z--)
                     {
-                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (protonMass / z)) <= localTolerance) && (centroids[j].Intensity >= centroids[i].Intensity / (1 / MinimalIsotopeRatio.Value)) && (centroids[i].Position > reporterIonRangeBoundary))
+                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (neutronMass / z)) <= localTolerance) && (centroids[j].Intensity >= centroids[i].Intensity / (1 / MinimalIsotopeRatio.Value)) && (centroids[i].Position > reporterIonRangeBoundary))
                         {
                             updatedIntensity += centroids[j].Intensity;
                             centroids[i].Intensity = 0;
@@ -493,7 +492,7 @@ namespace GARSANO.SpectrumProcessingNode
             {
                 reporterIonRangeBoundary = 132.0;
             }
-            double protonMass = 1.0033548;
+            double neutronMass = 1.0033548;
             for (int i = 0; i < centroids.Count; i++)
             {
                 bool changedAtThis = false;
@@ -502,7 +501,7 @@ namespace GARSANO.SpectrumProcessingNode
                 {
                     for (Int16 z = maxCharge; z > 0; z--)
                     {
-                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (protonMass / z)) <= tolerance) && (centroids[j].Intensity >= centroids[i].Intensity / 1 / MinimalIsotopeRatio.Value) && (centroids[i].Position > reporterIonRangeBoundary))
+                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (neutronMass / z)) <= tolerance) && (centroids[j].Intensity >= centroids[i].Intensity / 1 / MinimalIsotopeRatio.Value) && (centroids[i].Position > reporterIonRangeBoundary))
                         {
                             centroids.ElementAt(i).Intensity = 0;
                             centroids.ElementAt(i).Charge = z;
@@ -542,7 +541,7 @@ namespace GARSANO.SpectrumProcessingNode
             {
                 reporterIonRangeBoundary = 132.0;
             }
-            double protonMass = 1.0033548;
+            double neutronMass = 1.0033548;
             List<MassCentroid> monoisotopicPeaks = new List<MassCentroid>();
             for (int i = 0; i < centroids.Count; i++)
             {
@@ -552,7 +551,7 @@ namespace GARSANO.SpectrumProcessingNode
                 {
                     for (Int16 z = maxCharge; z > 0; z--)
                     {
-                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (protonMass / z)) <= tolerance) && (centroids[j].Intensity >= centroids[i].Intensity / 1 / MinimalIsotopeRatio.Value) && (centroids[i].Position > reporterIonRangeBoundary))
+                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (neutronMass / z)) <= tolerance) && (centroids[j].Intensity >= centroids[i].Intensity / 1 / MinimalIsotopeRatio.Value) && (centroids[i].Position > reporterIonRangeBoundary))
                         {
                             centroids.ElementAt(i).Intensity = 0;
                             centroids.ElementAt(i).Charge = z;
@@ -589,7 +588,7 @@ namespace GARSANO.SpectrumProcessingNode
             {
                 reporterIonRangeBoundary = 132.0;
             }
-            double protonMass = 1.2033548;
+            double neutronMass = 1.2033548;
             for (int i = 0; i < centroids.Count; i++)
             {
 
@@ -597,7 +596,7 @@ namespace GARSANO.SpectrumProcessingNode
                 {
                     for (Int16 z = maxCharge; z > 0; z--)
                     {
-                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (protonMass / z)) <= tolerance) && (centroids[j].Intensity >= centroids[i].Intensity / 1 / MinimalIsotopeRatio.Value) && (centroids[i].Position > reporterIonRangeBoundary))
+                        if ((Math.Abs((centroids[i].Position - centroids[j].Position) - (neutronMass / z)) <= tolerance) && (centroids[j].Intensity >= centroids[i].Intensity / 1 / MinimalIsotopeRatio.Value) && (centroids[i].Position > reporterIonRangeBoundary))
                         {
                             if (centroids[i].Intensity < centroids[j].Intensity)
                             {
@@ -630,8 +629,8 @@ namespace GARSANO.SpectrumProcessingNode
 
         private void DeIsotopeCentroids_AveragineModelling(MassCentroidCollection centroids, Int16 maxCharge, bool adaptive)
         {
-            double protonMass = 1.0033548;
-            double onedotnull = 1.007276;
+            double neutronMass = 1.0033548;
+            double protonMass = 1.007276;
             double localTolerance = tolerance;
             double maximalCentroidIntensity = 0;
 
@@ -675,7 +674,7 @@ namespace GARSANO.SpectrumProcessingNode
                         // Linking here uses only the spacing and the reporter boundary, with no
                         // intensity test; intensities are judged later through the averagine
                         // ratios.
-                        if (Math.Abs((peaks[i].Centroid.Position - peaks[pt].Centroid.Position) - (protonMass / z)) <= localTolerance && peaks[i].Centroid.Position > reporterIonRangeBoundary)
+                        if (Math.Abs((peaks[i].Centroid.Position - peaks[pt].Centroid.Position) - (neutronMass / z)) <= localTolerance && peaks[i].Centroid.Position > reporterIonRangeBoundary)
                         {
                             // The link runs from the lower peak pt to the higher peak i, so each
                             // chain starts at its lightest member. Links are kept per charge, so
@@ -806,7 +805,7 @@ namespace GARSANO.SpectrumProcessingNode
                             // model averagine Peptide
 
                             // calculate the 'composition' of the candidate in terms of the number of atoms
-                            double massOfAtoms = (peaks[i].Centroid.Position * z) - (onedotnull * z);
+                            double massOfAtoms = (peaks[i].Centroid.Position * z) - (protonMass * z);
 
                             //calculate number of atoms to take from averagine
                             // in that we take the number of atoms, that is the mean of the largest and smallest ones
@@ -832,8 +831,8 @@ namespace GARSANO.SpectrumProcessingNode
                             {
                                 //we interpolate linearly between the binomial distributions of the next larger and the next smaller integer number of atoms
                                 theoreticRatios[j] = ((1 - (numberOfAtomsAveragine - lowerBound)) *
-                                    (Utils.Binom(lowerBound, j) * Math.Pow(0.0111, j) * Math.Pow(0.9889, lowerBound - j)) +
-                                    (numberOfAtomsAveragine - lowerBound) * (Utils.Binom(upperBound, j) * Math.Pow(0.0111, j) * Math.Pow(0.9889, upperBound - j))
+                                    (Utils.Binom(lowerBound, j) * Math.Pow(Averagine.c13ToC12, j) * Math.Pow(0.9889, lowerBound - j)) +
+                                    (numberOfAtomsAveragine - lowerBound) * (Utils.Binom(upperBound, j) * Math.Pow(Averagine.c13ToC12, j) * Math.Pow(0.9889, upperBound - j))
                                     );
                             }
 
@@ -1039,8 +1038,8 @@ namespace GARSANO.SpectrumProcessingNode
 
         private void DeIsotopeCentroids_AveragineModellingImproved(MassCentroidCollection centroids, Int16 maxCharge, bool adaptive)
         {
-            double protonMass = 1.0033548;
-            double onedotnull = 1.007276;
+            double neutronMass = 1.0033548;
+            double protonMass = 1.007276;
             double localTolerance = tolerance;
             double maximalCentroidIntensity = 0;
 
@@ -1077,7 +1076,7 @@ namespace GARSANO.SpectrumProcessingNode
                 {
                     for (int pt = i + 1; pt < peaks.Count; pt++)
                     {
-                        if (Math.Abs((peaks[i].Centroid.Position - peaks[pt].Centroid.Position) - (protonMass / z)) <= localTolerance && peaks[i].Centroid.Position > reporterIonRangeBoundary)
+                        if (Math.Abs((peaks[i].Centroid.Position - peaks[pt].Centroid.Position) - (neutronMass / z)) <= localTolerance && peaks[i].Centroid.Position > reporterIonRangeBoundary)
                         {
                             peaks[pt].Centroid.Charge = z;
 
@@ -1161,7 +1160,7 @@ namespace GARSANO.SpectrumProcessingNode
 
                             //calculate number of atoms to take from averagine
                             // calculate the 'composition' of the candidate in terms of the number of atoms
-                            double massOfAtoms = (peaks[i].Centroid.Position * z) - (onedotnull * z);
+                            double massOfAtoms = (peaks[i].Centroid.Position * z) - (protonMass * z);
 
                             //calculate number of atoms to take from averagine
                             // in that we take the number of atoms, that is the mean of the largest and smallest ones
@@ -1180,8 +1179,8 @@ namespace GARSANO.SpectrumProcessingNode
                             {
 
                                 double theRat = (1 - (numberOfAtomsAveragine - lowerBound)) *
-                                    (Utils.Binom(lowerBound, j) * Math.Pow(0.0111, j) * Math.Pow(0.9889, lowerBound - j)) +
-                                    (numberOfAtomsAveragine - lowerBound) * (Utils.Binom(upperBound, j) * Math.Pow(0.0111, j) * Math.Pow(0.9889, upperBound - j));
+                                    (Utils.Binom(lowerBound, j) * Math.Pow(Averagine.c13ToC12, j) * Math.Pow(0.9889, lowerBound - j)) +
+                                    (numberOfAtomsAveragine - lowerBound) * (Utils.Binom(upperBound, j) * Math.Pow(Averagine.c13ToC12, j) * Math.Pow(0.9889, upperBound - j));
 
                                 if (j > 0 && theRat < theoreticRatios[j - 1] && theRat < 0.025) { break; }
 
@@ -1383,7 +1382,7 @@ namespace GARSANO.SpectrumProcessingNode
             {
                 reporterIonRangeBoundary = 132.0;
             }
-            double protonMass = 1.0033548;
+            double neutronMass = 1.0033548;
             double localTolerance = tolerance;
 
             List<IsotopePattern> bestPatterns = new List<IsotopePattern>();
@@ -1405,11 +1404,11 @@ namespace GARSANO.SpectrumProcessingNode
                         int idx = j;
                         double minimalTheoreticalDistance = Double.MaxValue;
                         int idxMinimalTheoreticalDistance = -1;
-                        while (Math.Abs((centroids[idx].Position - centroids[i].Position) - (protonMass / z)) <= localTolerance && (centroids[i].Intensity >= centroids[idx].Intensity / 1 / MinimalIsotopeRatio.Value) && (centroids[i].Position > reporterIonRangeBoundary))
+                        while (Math.Abs((centroids[idx].Position - centroids[i].Position) - (neutronMass / z)) <= localTolerance && (centroids[i].Intensity >= centroids[idx].Intensity / 1 / MinimalIsotopeRatio.Value) && (centroids[i].Position > reporterIonRangeBoundary))
                         {
-                            if (Math.Abs((centroids[idx].Position - centroids[i].Position) - (protonMass / z)) < minimalTheoreticalDistance)
+                            if (Math.Abs((centroids[idx].Position - centroids[i].Position) - (neutronMass / z)) < minimalTheoreticalDistance)
                             {
-                                minimalTheoreticalDistance = Math.Abs((centroids[idx].Position - centroids[i].Position) - (protonMass / z));
+                                minimalTheoreticalDistance = Math.Abs((centroids[idx].Position - centroids[i].Position) - (neutronMass / z));
                                 idxMinimalTheoreticalDistance = idx;
                                 hasIsotopes = true;
                                 isotopeFound = true;
@@ -1420,7 +1419,7 @@ namespace GARSANO.SpectrumProcessingNode
                         if (isotopeFound)
                         {
                             ip.Peaks.Add(centroids[idxMinimalTheoreticalDistance]);
-                            scoreAdder = Math.Abs((centroids[idxMinimalTheoreticalDistance].Position - centroids[i].Position) - (protonMass / z));
+                            scoreAdder = Math.Abs((centroids[idxMinimalTheoreticalDistance].Position - centroids[i].Position) - (neutronMass / z));
                         }
 
                         if (centroids[j].Position - centroids[i].Position > 2)
@@ -1529,7 +1528,7 @@ namespace GARSANO.SpectrumProcessingNode
             // c = (X^T * X)^-1 * X^T * Y
 
             var xT = Matrix.Transpose(a);
-            var yT = new Matrix((double[])y, y.Count());
+            var yT = new Matrix(y, y.Count());
             // The result holds for the whole run and is read only where the adaptive option is on.
             adaptiveToleranceCoefficient = (xT * a).Solve(xT * yT).GetColumnVector(0)[0];
 
@@ -1544,7 +1543,7 @@ namespace GARSANO.SpectrumProcessingNode
         /// <param name="parentmass">The singly charged mass of the precursor the spectrum belongs to</param>
         private void ChargeDeconvolveCentroids(MassCentroidCollection centroids, double parentmass)
         {
-            double onedotnull = 1.007276;
+            double protonMass = 1.007276;
             for (int i = 0; i < centroids.Count; i++)
             {
                 double position = 0;
@@ -1553,7 +1552,7 @@ namespace GARSANO.SpectrumProcessingNode
 
                     // Converts m/z at charge z to singly charged m/z by position * z - (z - 1) *
                     // 1.007276. Example: 400.5 at z = 2 gives 799.992724.
-                    position = centroids[i].Position * centroids[i].Charge - (centroids[i].Charge - 1) * onedotnull;
+                    position = centroids[i].Position * centroids[i].Charge - (centroids[i].Charge - 1) * protonMass;
 
                     // Converted values not below parentmass - 1 are rejected and the peak keeps
                     // its position: with parentmass 1000, 999.5 is rejected and 998.9 accepted.
@@ -1580,7 +1579,7 @@ namespace GARSANO.SpectrumProcessingNode
         private MassCentroidCollection ChargeDeconvolveCentroidsUnify(MassCentroidCollection centroids, double parentmass)
         {
 
-            double onedotnull = 1.007276;
+            double protonMass = 1.007276;
             MassCentroidCollection centroidsTemp = new MassCentroidCollection();
             for (int i = 0; i < centroids.Count; i++)
             {
@@ -1588,7 +1587,7 @@ namespace GARSANO.SpectrumProcessingNode
                 if (centroids[i].Charge > 1)
                 {
 
-                    position = centroids[i].Position * centroids[i].Charge - (centroids[i].Charge - 1) * onedotnull;
+                    position = centroids[i].Position * centroids[i].Charge - (centroids[i].Charge - 1) * protonMass;
 
                     if (position - parentmass > -1)
                     {
@@ -1638,22 +1637,21 @@ namespace GARSANO.SpectrumProcessingNode
                 result.Add(centroid);
             }
             result.Sort();
-            centroids = result;
-            return (centroids);
+            return result;
         }
 
         //calculate the mass of the precursor just by looking at the MS1 area it was generated from
 
-        private void RecalculatePrecursorMass(MassSpectrum spectrumDescriptor)
+        private void RecalculatePrecursorMass(MassSpectrum spectrum)
         {
             try
             {
                 //get the precursor descriptor
 
-                Int32 precursorId = spectrumDescriptor.Precursor.Header.SpectrumID; //scanpol number of precursor
-                Int16 precursorCharge = spectrumDescriptor.Precursor.Charge;  //charge of precursor
-                double oldSypedPrecursorMz = spectrumDescriptor.Precursor.SinglyChargedMass.MassInU; //syped massInU
-                double oldPrecursorMz = spectrumDescriptor.Precursor.MonoisotopicPeakCentroids[0].Position; //mz
+                Int32 precursorId = spectrum.Precursor.Header.SpectrumID; //scan number of precursor
+                Int16 precursorCharge = spectrum.Precursor.Charge;  //charge of precursor
+                double oldSinglyChargedPrecursorMass = spectrum.Precursor.SinglyChargedMass.MassInU; //singly charged massInU
+                double oldPrecursorMz = spectrum.Precursor.MonoisotopicPeakCentroids[0].Position; //mz
                 double precursorMzNow = -1;
                 try
                 {
@@ -1661,7 +1659,7 @@ namespace GARSANO.SpectrumProcessingNode
                 }
                 catch (Exception e)
                 {
-                    SendProcessingMessage("Recalculated precursor m/z for MS2 scan " + spectrumDescriptor.Header.SpectrumID);
+                    SendProcessingMessage("Recalculated precursor m/z for MS2 scan " + spectrum.Header.SpectrumID);
                     SendProcessingMessage("replacing " + oldPrecursorMz + " with " + precursorMzNow);
                     SendProcessingMessage("Problem occured while generating processing mesasges");
                     SendProcessingMessage(e.Message);
@@ -1672,18 +1670,18 @@ namespace GARSANO.SpectrumProcessingNode
                     return;
                 }
 
-                double onedotnull = 1.007276;
+                double protonMass = 1.007276;
                 // Same singly charged conversion as in charge deconvolution. Example: m/z 600.3 at
                 // z = 3 gives 1800.9 - 2.014552 = 1798.885448.
-                double newSypedPrecursorMz = precursorMzNow * precursorCharge - ((precursorCharge - 1) * onedotnull);
+                double newSinglyChargedPrecursorMass = precursorMzNow * precursorCharge - ((precursorCharge - 1) * protonMass);
 
 
                 // Both the monoisotopic and the measured centroid lists need at least one entry;
                 // otherwise the outer handler reports the failure and the spectrum continues with
                 // whatever was already written.
-                spectrumDescriptor.Precursor.MonoisotopicPeakCentroids[0].Position = precursorMzNow;
-                spectrumDescriptor.Precursor.MeasuredMonoisotopicPeakCentroids[0].Position = precursorMzNow;
-                spectrumDescriptor.Precursor.SinglyChargedMass = new MassValue(newSypedPrecursorMz);
+                spectrum.Precursor.MonoisotopicPeakCentroids[0].Position = precursorMzNow;
+                spectrum.Precursor.MeasuredMonoisotopicPeakCentroids[0].Position = precursorMzNow;
+                spectrum.Precursor.SinglyChargedMass = new MassValue(newSinglyChargedPrecursorMass);
             }
             catch (Exception e)
             {

@@ -161,7 +161,7 @@ namespace GARSANO.SpectrumProcessingNode
                 a.SetRowVector(VandermondeRow(xData[i]), i);
 
             Matrix A = Matrix.Transpose(a);
-            Matrix b = new Matrix((double[])y_data, m);
+            Matrix b = new Matrix(y_data, m);
             coef = (A * a).Solve(A * b).GetColumnVector(0);
         }
 
