@@ -80,7 +80,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void N1_OnlyMs2SpectraAreForwarded_NoSpectraGivesAnErrorMessage()
+        public void OnlyMs2SpectraAreForwarded_NoSpectraGivesAnErrorMessage()
         {
             string messages;
             IList<MassSpectrum> forwarded = Run(Node(), "none", out messages, Spectrum(1, MSOrderType.Ms, 600.3, 1000), Ms2(2, 1, 300, 10), Ms2(3, 1));
@@ -91,7 +91,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void N2_StandardDeisotopingKeepsTheMonoisotopicPeaksWithTheirCharge()
+        public void StandardDeisotopingKeepsTheMonoisotopicPeaksWithTheirCharge()
         {
             MassCentroid[] result = Process(Defaults, 400.2, 10000, 401.2034, 2000, 402.2067, 250, 550.3, 8000, 550.8017, 4400, 700.4, 3000);
             Assert.Equal(new[] { 400.2, 550.3, 700.4 }, Positions(result));
@@ -126,7 +126,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void N3_SumUpIsotopesAddsTheirIntensityToTheMonoisotopicPeak()
+        public void SumUpIsotopesAddsTheirIntensityToTheMonoisotopicPeak()
         {
             MassCentroid result = Process(new[] { "Select DeIsotoping Method=Standard + Sum up isotopes" }, 400.2, 10000, 401.2034, 2000, 402.2067, 250).Single();
             Assert.Equal(12250, result.Intensity);
@@ -136,7 +136,7 @@ namespace PeakReconstruct.Tests
         private const string Averagine = "Select DeIsotoping Method=Averagine Modeling";
 
         [Fact]
-        public void N4_AveragineModellingRemovesPatternsThatFitTheModel()
+        public void AveragineModellingRemovesPatternsThatFitTheModel()
         {
             MassCentroid[] result = Process(new[] { Averagine }, 550.3, 8000, 550.8017, 4400, 551.3033, 1200, 700.4, 3000, 701.4034, 6000);
             Assert.Equal(new[] { 550.3, 700.4, 701.4034 }, Positions(result));
@@ -174,7 +174,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void N5_AdaptiveIsotopeDistanceToleranceIsLearnedFromTheResolutions()
+        public void AdaptiveIsotopeDistanceToleranceIsLearnedFromTheResolutions()
         {
             double k = 8.5e-7;
             List<MassSpectrum> spectra = new List<MassSpectrum>();
@@ -197,7 +197,7 @@ namespace PeakReconstruct.Tests
         private const string Deconvolution = "Perform Charge De-Convolution=true";
 
         [Fact]
-        public void N6_ChargeDeconvolutionConvertsToSinglyCharged_ExceptWithin1DaOfTheParent()
+        public void ChargeDeconvolutionConvertsToSinglyCharged_ExceptWithin1DaOfTheParent()
         {
             MassCentroid[] result = Process(new[] { Deconvolution }, 550.3, 8000, 550.8017, 4400, 599.9, 1000, 600.4017, 900);
             Assert.Equal(new[] { 599.9, 1099.5927 }, Positions(result));
@@ -205,7 +205,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void N7_RemoveExistingMergesAConvertedPeakWithTheSinglyChargedOne()
+        public void RemoveExistingMergesAConvertedPeakWithTheSinglyChargedOne()
         {
             double[] peaks = { 550.3, 8000, 550.8017, 4400, 1099.5931, 1000 };
             Assert.Equal(2, Process(new[] { Deconvolution }, peaks).Length);
@@ -252,7 +252,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void N8_PrecursorMzIsRecalculatedFromMs1()
+        public void PrecursorMzIsRecalculatedFromMs1()
         {
             Assert.Equal(600.3015, Recalculated(Elution(k => 600.3015), 9, 9, 600.3), 4);
             // A precursor scan that the raw file lacks keeps the precursor as it came.

@@ -52,7 +52,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void L1_InitializeIndexesMs1ScansOrTakesAGivenReader()
+        public void InitializeIndexesMs1ScansOrTakesAGivenReader()
         {
             string path = StandardElution();
             PR.initializeMSFileReader(path);
@@ -71,7 +71,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void L2_RefinedMzLiesAtTheTrueCentre_InputComesBackWhenNoPeakIsFound()
+        public void RefinedMzLiesAtTheTrueCentre_InputComesBackWhenNoPeakIsFound()
         {
             PR.initializeMSFileReader(Elution(k => Mono + (k % 2 == 0 ? 0.0001 : -0.0001), Height));
             double refined = PR.compute3DPeakCentroidForPrecursor(600.3, 2, 15);
@@ -83,7 +83,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void L3_PeakParametersAndStandardDeviation()
+        public void PeakParametersAndStandardDeviation()
         {
             PR.initializeMSFileReader(Elution(k => Mono + (k % 2 == 0 ? 0.0001 : -0.0001), Height));
             PR.setPeakPickingParameters(5, 5, 5, 5, 1.5, 1, true);
@@ -105,7 +105,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void L4_IsotopesPullTheCentroidOnlyWhileDetectionIsActive()
+        public void IsotopesPullTheCentroidOnlyWhileDetectionIsActive()
         {
             // Isotopes 0.0006 above their expected place pull the centroid upward once they count.
             PR.initializeMSFileReader(Elution(k => Mono, Height, AveragineRatios, 0.0006));
@@ -133,7 +133,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void L5_Ms2ScanIsMappedToItsPrecedingMs1Scan()
+        public void Ms2ScanIsMappedToItsPrecedingMs1Scan()
         {
             PR.initializeMSFileReader(Elution(k => Mono + 0.0001 * (k % 3), Height));
             double fromMs1 = PR.compute3DPeakForPrecursor(600.3, 2, 15).Peaks2d.Last().Position;
@@ -163,27 +163,27 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void L6_TicIsTheSumOfTheScansIntensities()
+        public void TicIsTheSumOfTheScansIntensities()
         {
             PR.initializeMSFileReader(new RawFile().Ms1(1).Line("500 10").Line("500.001 20.5").Line("500.002 30").Save());
             Assert.Equal(60.5, PR.getTICForScanNumber(1));
         }
 
         [Fact]
-        public void L7_TrailerExtraAsText()
+        public void TrailerExtraAsText()
         {
             PR.initializeMSFileReader(StandardElution());
             Assert.Equal("Charge State:\t2\nMonoisotopic M/Z:\t600.3\n", PR.readScanHeaderTrailerExtra(2));
         }
 
         [Fact]
-        public void L8_TheoreticalMass()
+        public void TheoreticalMass()
         {
             Assert.Equal(1000.0, PR.calculateTheoreticalMass(501.007276, 2), 9);
         }
 
         [Fact]
-        public void L9_DebugWritesThePeakFiles()
+        public void DebugWritesThePeakFiles()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             string cwd = Directory.GetCurrentDirectory();
@@ -247,7 +247,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void L10_SquareRootRegressionFitsTheResolutionCurve()
+        public void SquareRootRegressionFitsTheResolutionCurve()
         {
             double k = 8.5e-7;
             // MS1 scans 1, 3, .., 15, each followed by an MS2 scan; kOf gives each cycle's coefficient.
@@ -276,7 +276,7 @@ namespace PeakReconstruct.Tests
         }
 
         [Fact]
-        public void L11_Peak2dCentroidAndParameters()
+        public void Peak2dCentroidAndParameters()
         {
             double centre = 500.0007, sigma = 0.0025;
             List<SpectrumPoint> points = Enumerable.Range(-7, 15)
