@@ -211,7 +211,7 @@ namespace GARSANO.SpectrumProcessingNode
                 // Built only when recalculating; FileID values of the descriptors are looked up
                 // here, and Add throws on a repeated file ID.
                 inputFileIdToNameMap = new Dictionary<int, string>();
-                var files = GetSpecrumFiles();
+                var files = GetSpectrumFiles();
                 foreach (SpectrumFile s in files)
                 {
                     inputFileIdToNameMap.Add(s.ID, s.FullPhysicalFileName);
@@ -1715,7 +1715,7 @@ namespace GARSANO.SpectrumProcessingNode
             SendAndLogMessage(message, true);
         }
 
-        private ReadOnlyCollection<SpectrumFile> GetSpecrumFiles()
+        private ReadOnlyCollection<SpectrumFile> GetSpectrumFiles()
         {
             return ProcessingServices.CurrentWorkflow.GetWorkflow().GetWorkflowInputFiles();
         }
